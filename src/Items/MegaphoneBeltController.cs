@@ -1,0 +1,6 @@
+namespace MivaRo.ScoutUtilityBelt.Items
+{
+    public class MegaphoneBeltController : BeltVisualController
+    {
+    }
+}
