@@ -201,14 +201,16 @@ namespace MivaRo.ScoutUtilityBelt.Example
                 text.AppendLine($"  prompt: {Prompt(client) ?? "(hidden)"}");
                 foreach (Item item in items.Where(i => i != null && i.gameObject.client == client))
                 {
-                    bool visible = item.GetComponentsInChildren<Renderer>(true).Any(r => r.enabled);
-                    bool collidable = item.GetComponentsInChildren<Collider>(true).Any(c => c.enabled);
                     text.AppendLine($"  {item.name}: at {item.transform.position} " +
-                        $"{(visible ? "visible" : "hidden")} {(collidable ? "collidable" : "no collision")}");
+                        $"{(Visible(item) ? "visible" : "hidden")} {(Collidable(item) ? "collidable" : "no collision")}");
                 }
             }
             return text.ToString();
         }
+
+        public static bool Visible(Component item) => item.GetComponentsInChildren<Renderer>(true).Any(r => r.enabled);
+
+        public static bool Collidable(Component item) => item.GetComponentsInChildren<Collider>(true).Any(c => c.enabled);
 
         private static string Name(Item item) => item == null ? "-" : item.name;
 

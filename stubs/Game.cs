@@ -131,9 +131,10 @@ public class PlayerInventory
 
     public void EmptySlot(Optionable<byte> slot, bool sync)
     {
-        if (!slot.IsSome || GetItemSlot(slot.Value) == null) return;
-        itemSlots[slot.Value].prefab = null;
-        itemSlots[slot.Value].data = null;
+        ItemSlot emptied = slot.IsSome ? GetItemSlot(slot.Value) : null;
+        if (emptied == null) return;
+        emptied.prefab = null;
+        emptied.data = null;
         if (sync) Sync();
     }
 

@@ -77,7 +77,7 @@ namespace Photon.Pun
 
         internal static void Send(PhotonView view, string method, IEnumerable<Player> targets, object[] args)
         {
-            foreach (Player target in targets.ToArray())
+            foreach (Player target in targets)
                 queue.Enqueue((view.ViewID, method, target, LocalPlayer, args));
         }
 

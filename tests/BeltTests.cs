@@ -51,10 +51,6 @@ namespace MivaRo.ScoutUtilityBelt.Tests
         private ScoutUtilityBeltController Belt(Player client, Player owner) =>
             host.CharacterOf(client, owner).GetComponent<ScoutUtilityBeltController>();
 
-        private static bool Visible(Item item) => item.GetComponentsInChildren<Renderer>(true).Any(r => r.enabled);
-
-        private static bool Collidable(Component item) => item.GetComponentsInChildren<Collider>(true).Any(c => c.enabled);
-
         private void AssertHeld(Player owner, string itemName)
         {
             foreach (Player client in clients)
@@ -74,8 +70,8 @@ namespace MivaRo.ScoutUtilityBelt.Tests
                 Assert.Same(item, Belt(client, owner).AttachedItem);
                 Assert.Null(host.CharacterOf(client, owner).data.currentItem);
                 Assert.True(host.CharacterOf(client, owner).player.GetItemSlot(0).IsEmpty());
-                Assert.False(Visible(item));
-                Assert.False(Collidable(item));
+                Assert.False(Host.Visible(item));
+                Assert.False(Host.Collidable(item));
                 Assert.Single(host.BeltVisuals(client, owner));
             }
         }
@@ -133,7 +129,7 @@ namespace MivaRo.ScoutUtilityBelt.Tests
             foreach (Player client in clients)
             {
                 Assert.Equal(42, host.CharacterOf(client, clients[owner]).player.GetItemSlot(0).prefab.itemID);
-                Assert.True(Visible(host.ItemOf(client, "Lantern#3")));
+                Assert.True(Host.Visible(host.ItemOf(client, "Lantern#3")));
             }
         }
 
@@ -152,7 +148,7 @@ namespace MivaRo.ScoutUtilityBelt.Tests
             {
                 Item item = host.ItemOf(client, "Bugle#3");
                 Assert.Equal(expected.ToString(), item.transform.position.ToString());
-                Assert.True(Visible(item) && Collidable(item));
+                Assert.True(Host.Visible(item) && Host.Collidable(item));
                 Assert.False(item.rig.isKinematic);
                 Assert.Null(Belt(client, guest).AttachedItem);
                 Assert.Empty(host.BeltVisuals(client, guest));
@@ -210,7 +206,7 @@ namespace MivaRo.ScoutUtilityBelt.Tests
                 Transform visual = Belt(client, hostClient).AttachmentPoint.Cast<Transform>().Single();
                 Assert.True(visual.localPosition == Vector3.zero);
                 Assert.Contains(visual.GetComponentsInChildren<Renderer>(), r => r.enabled);
-                Assert.False(Collidable(visual));
+                Assert.False(Host.Collidable(visual));
             }
 
             host.Press(hostClient, gamepad: true);
