@@ -562,12 +562,22 @@ namespace MivaRo.ScoutUtilityBelt
 
             CharacterItems items = character.refs.items;
 
-            // Returns while the item is still hidden and AttachedItem is still set.
+            // Returns while the item is still hidden and AttachedItem is still set. The host takes
+            // back the slot it filled, so the item is only on the belt and can be asked for again.
             if (character.data.currentItem != null)
             {
                 Plugin.Log.LogError(
                     "[ScoutUtilityBelt] Cannot restore item: hands are occupied!"
                 );
+
+                if (PhotonNetwork.IsMasterClient)
+                {
+                    character.player.EmptySlot(
+                        Optionable<byte>.Some((byte)slotID),
+                        true
+                    );
+                    removeInProgress = false;
+                }
 
                 yield break;
             }

@@ -271,6 +271,21 @@ namespace MivaRo.ScoutUtilityBelt.Tests
         }
 
         [Fact]
+        public void Remove_HandsFilledAfterTheHostApprovedLeaveTheToolOnTheBeltToAskAgain()
+        {
+            host.Give(hostClient, 32);
+            host.Press(hostClient);
+            // The host approves at once; its completion arrives after the host has taken a bugle.
+            PhotonNetwork.RunAs(hostClient, () => Belt(hostClient, hostClient).TryRemoveItem());
+            host.Give(hostClient, 15);
+
+            Assert.All(clients, client => Assert.True(host.CharacterOf(client, hostClient).player.GetItemSlot(0).IsEmpty()));
+            host.Empty(hostClient, 1);
+            host.Press(hostClient);
+            AssertHeld(hostClient, "Flare#3");
+        }
+
+        [Fact]
         public void Remove_IgnoresARequestFromAnotherPlayer()
         {
             host.Give(guest, 32);
