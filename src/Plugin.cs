@@ -114,7 +114,7 @@ namespace MivaRo.ScoutUtilityBelt
             // registered, it keeps polling every frame and never initializes characters.
             while (prefab == null)
             {
-                if (ItemDatabase.TryGetItem((ushort)13, out Item item))
+                if (ItemDatabase.TryGetItem(13, out Item item))
                     prefab = item;
 
                 if (prefab == null)
@@ -137,7 +137,7 @@ namespace MivaRo.ScoutUtilityBelt
             while (prefab == null)
             {
  
-                if (ItemDatabase.TryGetItem((ushort)14, out Item item))
+                if (ItemDatabase.TryGetItem(14, out Item item))
                     prefab = item;
 
                 if (prefab == null)
@@ -169,7 +169,7 @@ namespace MivaRo.ScoutUtilityBelt
 
             while (prefab == null)
             {
-                if (ItemDatabase.TryGetItem((ushort)15, out Item item))
+                if (ItemDatabase.TryGetItem(15, out Item item))
                     prefab = item;
 
                 if (prefab == null)
@@ -200,7 +200,7 @@ namespace MivaRo.ScoutUtilityBelt
 
             while (prefab == null)
             {
-                if (ItemDatabase.TryGetItem((ushort)23, out Item item))
+                if (ItemDatabase.TryGetItem(23, out Item item))
                     prefab = item;
 
                 if (prefab == null)
@@ -230,7 +230,7 @@ namespace MivaRo.ScoutUtilityBelt
 
             while (prefab == null)
             {
-                if (ItemDatabase.TryGetItem((ushort)32, out Item item))
+                if (ItemDatabase.TryGetItem(32, out Item item))
                     prefab = item;
 
                 if (prefab == null)
@@ -262,7 +262,7 @@ namespace MivaRo.ScoutUtilityBelt
 
             while (prefab == null)
             {
-                if (ItemDatabase.TryGetItem((ushort)42, out Item item))
+                if (ItemDatabase.TryGetItem(42, out Item item))
                     prefab = item;
 
                 if (prefab == null)
@@ -292,7 +292,7 @@ namespace MivaRo.ScoutUtilityBelt
 
             while (prefab == null)
             {
-                if (ItemDatabase.TryGetItem((ushort)78, out Item item))
+                if (ItemDatabase.TryGetItem(78, out Item item))
                     prefab = item;
 
                 if (prefab == null)
@@ -324,7 +324,7 @@ namespace MivaRo.ScoutUtilityBelt
             {
                 // This is the only item whose ID is also stored. Unlike the other loaders, it logs
                 // nothing when the item is found.
-                if (ItemDatabase.TryGetItem((ushort)12671, out Item item))
+                if (ItemDatabase.TryGetItem(12671, out Item item))
                     prefab = item;
 
                 if (prefab == null)
@@ -360,7 +360,7 @@ namespace MivaRo.ScoutUtilityBelt
 
             while (prefab == null)
             {
-                if (ItemDatabase.TryGetItem((ushort)61, out Item item))
+                if (ItemDatabase.TryGetItem(61, out Item item))
                     prefab = item;
 
                 if (prefab == null)
