@@ -41,8 +41,8 @@ namespace MivaRo.ScoutUtilityBelt
             harmony = new Harmony("MivaRo.ScoutUtilityBelt");
             harmony.PatchAll();
 
-            Log.LogInfo($"Scout Utility Belt loaded!");
-            Log.LogInfo($"Harmony patches applied!");
+            Log.LogInfo("Scout Utility Belt loaded!");
+            Log.LogInfo("Harmony patches applied!");
 
             // Each coroutine polls on its own and calls InitializeAllCharacters when it finishes.
             // With all nine succeeding, every existing character is initialized nine times, so
@@ -121,7 +121,7 @@ namespace MivaRo.ScoutUtilityBelt
                     yield return null;
             }
 
-            Log.LogInfo($"Original BingBong item found!");
+            Log.LogInfo("Original BingBong item found!");
 
             BingBongVisualPrefab = prefab.transform;
 
@@ -144,7 +144,7 @@ namespace MivaRo.ScoutUtilityBelt
                     yield return null;
             }
  
-            Log.LogInfo($"Original Binoculars item found!");
+            Log.LogInfo("Original Binoculars item found!");
 
             // Transform.Find with a plain name searches only direct children of the prefab root.
             Transform visual = prefab.transform.Find("binoculars");
@@ -176,7 +176,7 @@ namespace MivaRo.ScoutUtilityBelt
                     yield return null;
             }
 
-            Log.LogInfo($"Original Bugle item found!");
+            Log.LogInfo("Original Bugle item found!");
 
             Transform visual =
                 prefab.transform.Find("Bugle");
@@ -207,7 +207,7 @@ namespace MivaRo.ScoutUtilityBelt
                     yield return null;
             }
 
-            Log.LogInfo($"Original Compass item found!");
+            Log.LogInfo("Original Compass item found!");
  
             Transform visual = prefab.transform.Find("Compass");
  
@@ -237,7 +237,7 @@ namespace MivaRo.ScoutUtilityBelt
                     yield return null;
             }
 
-            Log.LogInfo($"Original Flare item found!");
+            Log.LogInfo("Original Flare item found!");
 
             // The Megaphone loader also looks for a child named "Mesh", but each lookup is scoped
             // to its own item's prefab.
@@ -269,7 +269,7 @@ namespace MivaRo.ScoutUtilityBelt
                     yield return null;
             }
 
-            Log.LogInfo($"Original Lantern item found!");
+            Log.LogInfo("Original Lantern item found!");
 
             Transform visual = prefab.transform.Find("GasLantern");
 
@@ -299,7 +299,7 @@ namespace MivaRo.ScoutUtilityBelt
                     yield return null;
             }
 
-            Log.LogInfo($"Original Megaphone item found!");
+            Log.LogInfo("Original Megaphone item found!");
 
             Transform visual = prefab.transform.Find("Mesh");
 
@@ -367,7 +367,7 @@ namespace MivaRo.ScoutUtilityBelt
                     yield return null;
             }
 
-            Log.LogInfo($"Original Pirate Compass item found!");
+            Log.LogInfo("Original Pirate Compass item found!");
 
             // The Compass loader uses the same child name, on a different item.
             Transform visual = prefab.transform.Find("Compass");

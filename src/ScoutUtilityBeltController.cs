@@ -622,9 +622,9 @@ namespace MivaRo.ScoutUtilityBelt
                 {
                     var requestPickupSound = mikuFumoScript.GetType().GetMethod(
                         "RequestPickupSound",
-                        System.Reflection.BindingFlags.Instance |
-                        System.Reflection.BindingFlags.Public |
-                        System.Reflection.BindingFlags.NonPublic
+                        BindingFlags.Instance |
+                        BindingFlags.Public |
+                        BindingFlags.NonPublic
                     );
 
                     requestPickupSound?.Invoke(mikuFumoScript, null);
