@@ -114,14 +114,14 @@ public class BeltPromptController : MonoBehaviour
         Transform guiRoot = GUIManager.instance.transform;
 
         // Find ItemPromptLayout
-        Transform itemPromptLayout = FindChild(guiRoot, "ItemPromptLayout");
+        Transform itemPromptLayout = FindDeepChild(guiRoot, "ItemPromptLayout");
         if (itemPromptLayout == null)
         {
             return;
         }
 
         // Find existing ItemPrompt to clone
-        Transform itemPromptMain = FindChild(itemPromptLayout, "ItemPromptMain");
+        Transform itemPromptMain = FindDeepChild(itemPromptLayout, "ItemPromptMain");
         if (itemPromptMain == null)
         {
             return;
@@ -135,7 +135,7 @@ public class BeltPromptController : MonoBehaviour
         promptText = promptObject.GetComponent<TextMeshProUGUI>();
 
         // Icon lives in a child; use its child's TextMeshProUGUI directly
-        Transform iconContainer = FindChild(promptObject.transform, "UI_InputIcon");
+        Transform iconContainer = FindDeepChild(promptObject.transform, "UI_InputIcon");
         if (iconContainer != null)
         {
             iconText = iconContainer.GetComponentInChildren<TextMeshProUGUI>();
@@ -230,7 +230,7 @@ public class BeltPromptController : MonoBehaviour
     /// Depth-first search returning the first descendant with that name. The parent itself is never
     /// compared.
     /// </summary>
-    private static Transform FindChild(Transform parent, string childName)
+    private static Transform FindDeepChild(Transform parent, string childName)
     {
         foreach (Transform child in parent)
         {
@@ -239,7 +239,7 @@ public class BeltPromptController : MonoBehaviour
                 return child;
             }
 
-            Transform result = FindChild(child, childName);
+            Transform result = FindDeepChild(child, childName);
             if (result != null)
             {
                 return result;
